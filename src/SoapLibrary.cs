@@ -151,7 +151,6 @@ namespace SoapModule
                             parentElements.Push(currentElement);
                             parentMessages.Push(soapMessage);
                             currentElement = nextElement;
-                            soapMessage = NormalizeMessage(soapMessage);
                             endTag = false;
                             emptyTag = false;
 

@@ -34,11 +34,12 @@ namespace SoapModule
                 dataDetails.IsSoapPacket = false;
                 string location = WebServerConfiguration.GetRelativeAddress(dataDetails.GetWebServicesFileLocation(HttpReq));
 
-                // Parameters are read before GetMethodClassFromStream sets isWSDL for this
-                // request, so the WSDL check inside sees the value left from the previous request.
+                // The method name is read first, as it sets isWSDL for this request, which the
+                // parameter reading checks.
+                string methodName = dataDetails.GetMethodClassFromStream(HttpReq);
                 SoapDetails.RequestedParam requestedParameters = dataDetails.GetParametersFromStream(HttpReq);
 
-                dataDetails.RequestDetails(ref requestedParameters, location, HttpReq, dataDetails.GetMethodClassFromStream(HttpReq));
+                dataDetails.RequestDetails(ref requestedParameters, location, HttpReq, methodName);
                 SendBaseResponse(HttpReq, dataDetails.ResponseString);
 
             }
@@ -75,7 +76,9 @@ namespace SoapModule
                 else
                 {
 
+                // A WSDL request that failed leaves isWSDL set on the shared SoapDetails.
                 dataDetails.IsSoapPacket = true;
+                dataDetails.IsWSDL = false;
                 SoapPacketExtractor extractor = new SoapPacketExtractor();
                 // Strips everything up to the end of the XML declaration so the extractor gets the
                 // envelope alone.
@@ -241,9 +244,12 @@ namespace SoapModule
            
             string result = "";
 
-            // If no declaration exists IndexOf gives -1, and the search then starts at index 4;
-            // the first ">" found after that is taken as the end.
+            // Without a declaration the body is the envelope as it is.
             int loc = sentRequest.IndexOf("<?xml");
+            if (loc < 0)
+            {
+                return sentRequest;
+            }
             loc = sentRequest.IndexOf(">", loc + 5);
 
             // An empty string is returned when no ">" follows.
@@ -324,8 +330,7 @@ namespace SoapModule
             if (isSoapPacket)
             {
 
-              // A null result is treated as a missing method, so a method that returns null or
-              // void also yields this fault.
+              // A null result means that no web method of that name was found.
               respString = (result!= null) ?    SoapResponse.GenerateSoapWebServiceResponse( result, methodName)
                                             :    SoapResponse.GenerateSoapWebServiceFaultResponse("Sender", "Failed to locate method ({0}) in class {1})", methodName, classname);
 
@@ -355,8 +360,10 @@ namespace SoapModule
             if (m1 != null)
             {
 
+                // A method that returns nothing answers an empty result, so that null stands
+                // for a missing method alone.
                 object ret = m1.Invoke(resultObject, parameters);
-                return ret;
+                return ret ?? "";
             }
 
             return null;
@@ -407,8 +414,9 @@ namespace SoapModule
                 paramIdx = request.Length;
             }
 
-            int paramLoc = request.LastIndexOf("/") + 1;
-            int assemblyClassLoc = request.LastIndexOf(".");
+            // Only the path is searched, so a "/" or "." in the query does not count.
+            int paramLoc = request.LastIndexOf("/", paramIdx - 1) + 1;
+            int assemblyClassLoc = request.LastIndexOf(".", paramIdx - 1);
             string className = "";
 
             // A dot after the last slash means the URL ends in the page itself (e.g.
