@@ -95,8 +95,8 @@ namespace CompactListener
         }
 
         /// <summary>
-        /// Sends the answer and ends the request. A request is answered once: a later answer, such
-        /// as the response that follows a reported error, is dropped.
+        /// Sends the answer and ends the request. A request is answered once: a later answer is
+        /// dropped.
         /// </summary>
         public void Answer(HttpStatusCode status, string mimeType, string characterSet, string body)
         {

@@ -27,6 +27,7 @@ namespace SoapModule
         {
             int pos = 0;
             string activeNamespace = "";
+            isRootElement = true;
             DecodeMessage(soapMessage, ref pos, ref aSoapElement);
             return ValidateVersion(ref aSoapElement, out activeNamespace);
         }
@@ -124,11 +125,16 @@ namespace SoapModule
 
                         if (checkTag)
                         {
+                            // The XML declaration, or any other processing instruction, is no
+                            // element.
+                            if (bt.tagAccessor.StartsWith("?"))
+                            {
+                                continue;
+                            }
+
                             SoapElement nextElement;
 
-                            // isRootElement is an instance field and is never set back to true. So
-                            // only the first message parsed by this instance fills the caller's
-                            // element itself; later messages are added to it as children.
+                            // The first element of each message fills the caller's element itself.
                             if (isRootElement)
                             {
                                 isRootElement = false;
@@ -146,6 +152,13 @@ namespace SoapModule
                                 ExtractAttributes(ref tempElement, bt.tagAttributeString);
                                 currentElement.AddChildElement(tempElement);
                                 nextElement = tempElement;
+                            }
+
+                            // An empty element has no content, so it stays a leaf of the current one.
+                            if (emptyTag)
+                            {
+                                emptyTag = false;
+                                continue;
                             }
 
                             parentElements.Push(currentElement);
@@ -281,7 +294,8 @@ namespace SoapModule
                     isEmptyTag = true;
                 }
 
-                bt.tagAttributeString = soapMessage.Substring(currentPos, tagEnd - currentPos);
+                // The '/' that closes an empty element is no part of its name or attributes.
+                bt.tagAttributeString = soapMessage.Substring(currentPos, tagEnd - currentPos - (isEmptyTag ? 1 : 0));
                 SplitNSFromMessage(bt.tagAttributeString, out bt.tagNS, out bt.tagAccessor);
                 currentPos = tagEnd + 1;
 

@@ -10,8 +10,6 @@ namespace SoapModule
         /// </summary>
         public void ProcessSoapPacket(string package, out string method, out string[] parameterNames, out string[] parameterValues)
         {
-            // A parser fills the caller's element only for the first message it reads, so each
-            // message gets a parser of its own.
             SoapParser parser = new SoapParser();
             SoapElement envelope = new SoapElement();
 

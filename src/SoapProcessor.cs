@@ -92,13 +92,12 @@ namespace SoapModule
                 extractor.ProcessSoapPacket(package, out method, out parameterNames, out parameterValues);
 
                 ActivateSOAP(HttpReq, WebServerConfiguration.GetRelativeAddress(dataDetails.GetWebServicesFileLocation(HttpReq)), method, parameterNames, parameterValues);
-                SendBaseResponse(HttpReq, dataDetails.ResponseString);
                 }
 
             }
             catch (Exception ex)
             {
-                HttpErrors.InternalServerError(ref HttpReq, string.Format("Exception Occured at Activate POST : ", ex.ToString()));
+                HttpErrors.InternalServerError(ref HttpReq, string.Format("Exception Occured at Activate POST : {0}", ex.ToString()));
             }
 
         }
@@ -108,11 +107,13 @@ namespace SoapModule
         {
             try
             {
+                // The answer is sent here, so that a failed call answers its error alone.
                 dataDetails.RequestSoapDetails(method, parameterNames, parameterValues, localAsmx, HttpReq);
+                SendBaseResponse(HttpReq, dataDetails.ResponseString);
             }
             catch (Exception ex)
             {
-                HttpErrors.InternalServerError(ref HttpReq, string.Format("Exception Occured at Activate SOAP : ", ex.ToString()));
+                HttpErrors.InternalServerError(ref HttpReq, string.Format("Exception Occured at Activate SOAP : {0}", ex.ToString()));
             }
 
         }
@@ -472,6 +473,7 @@ namespace SoapModule
             tr = File.OpenText(asmxFileLocation);
             
             string first_line = tr.ReadLine();
+            tr.Dispose();
             string upper = first_line.ToUpper();
 
             // The class name starts 7 characters after the index of "CLASS=", one past the 6
@@ -665,8 +667,7 @@ namespace SoapModule
                             dt.minOccurs = "0";
                             dt.maxOccurs = "unbounded";
                             dt.namespaceVal = stdNamespace;
-                            // Arrays have no element name of their own; GetActualName2 would throw
-                            // on this empty name.
+                            // Arrays have no element name of their own.
                             dt.name = "";
                             break;
                         }
@@ -717,8 +718,11 @@ namespace SoapModule
             if (dataColl.ContainsKey(type.ToLower()))
             {
                 returnValue = dataColl[type.ToLower()].name;
-                // Capitalises the first letter, e.g. "int" gives "Int".
-                returnValue = returnValue[0].ToString().ToUpper() + returnValue.Substring(1, returnValue.Length - 1);
+                // Capitalises the first letter, e.g. "int" gives "Int"; the array's empty name stays.
+                if (returnValue != "")
+                {
+                    returnValue = returnValue[0].ToString().ToUpper() + returnValue.Substring(1, returnValue.Length - 1);
+                }
             }
 
 

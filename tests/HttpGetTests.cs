@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net;
 using System.Xml.Linq;
 using Xunit;
@@ -24,6 +25,9 @@ namespace Backend.Tests
         public void AddAnswersItsResult()
         {
             Assert.Equal("<int>5</int>", Call("Add?a=2&b=3"));
+
+            // The page is closed once its class name is read.
+            Assert.DoesNotContain(Directory.GetFiles("/proc/self/fd"), fd => (new FileInfo(fd).LinkTarget ?? "").EndsWith("Calc.asmx"));
         }
 
         [Fact]
@@ -45,8 +49,9 @@ namespace Backend.Tests
         [Fact]
         public void MethodIsFoundByMessageNameElseFault()
         {
-            // The "." of 1.5 is in the query, not in the path.
+            // The "." of 1.5 and the "/" of a/b are in the query, not in the path.
             Assert.Equal("<double>3.5</double>", Call("AddDouble?a=1.5&b=2"));
+            Assert.Equal("<string>Hello, a/b</string>", Call("Greet?name=a/b"));
             Assert.DoesNotContain("Fault", Call("Reset"));
             XElement fault = XDocument.Parse(Call("Nope?x=1")).Root;
             Assert.Equal("Fault", fault.Name.LocalName);

@@ -37,6 +37,10 @@ namespace Backend.Tests
 
             Assert.Equal("application/soap+xml", response.Content.Headers.ContentType.MediaType);
             Assert.Equal("5", (string)Body(response).Element("AddResponse").Element("AddResult"));
+
+            // Empty elements: the Header before the Body, and a parameter.
+            string empty = "<soap:Envelope xmlns:soap=\"http://www.w3.org/2003/05/soap-envelope\"><soap:Header/><soap:Body><Greet><name/></Greet></soap:Body></soap:Envelope>";
+            Assert.Equal("Hello, ", (string)Body(server.Post("/Calc.asmx", "application/soap+xml", empty)).Element("GreetResponse").Element("GreetResult"));
         }
 
         [Fact]
@@ -79,6 +83,13 @@ namespace Backend.Tests
             Assert.Equal("Add", method);
             Assert.Equal(new[] { "a", "b" }, names);
             Assert.Equal(new[] { "2", "3" }, values);
+
+            // One parser reads message after message, with or without XML declaration.
+            SoapParser parser = new SoapParser();
+            SoapElement first = new SoapElement();
+            SoapElement second = new SoapElement();
+            Assert.True(parser.parseMessage("<?xml version=\"1.0\" encoding=\"utf-8\"?>" + Envelope("<Reset />"), ref first));
+            Assert.True(parser.parseMessage(Envelope("<Reset />"), ref second));
 
             Assert.ThrowsAny<Exception>(() => extractor.ProcessSoapPacket("<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body><Add /></soap:Body></soap:Envelope>", out method, out names, out values));
             Assert.ThrowsAny<Exception>(() => extractor.ProcessSoapPacket("<env:Envelope xmlns:env=\"http://www.w3.org/2003/05/soap-envelope\"><env:Header /></env:Envelope>", out method, out names, out values));
