@@ -95,9 +95,10 @@ namespace SoapModule
         }
 
         /// <summary>
-        /// Walks the message as a stack of open elements. A start tag makes the new element current
-        /// and pushes its parent; an end tag, or any failed tag read, ends the inner loop, and the
-        /// outer loop pops back to the parent. The outer loop stops once the stack is empty.
+        /// Walks the message as a stack of open elements. A start tag, unless empty, makes the new
+        /// element current and pushes its parent; an end tag, or any failed tag read, ends the inner
+        /// loop, and the outer loop pops back to the parent. The outer loop stops once the stack is
+        /// empty.
         /// </summary>
         private bool DecodeMessage(string soapMessage, ref int currentPos, ref SoapElement aSoapElement)
         {
