@@ -201,7 +201,7 @@ namespace SoapModule
 
         public string GetWebServicesFileLocation(HttpProcessorWebRequest HttpReq)
         {
-            string asmxFileScheme =  "";
+            string asmxFileLocation =  "";
 
             // A ".." segment in either the folder or the file part is rejected before any path is
             // built, so a request cannot reach files above the web root.
@@ -212,12 +212,12 @@ namespace SoapModule
             
             if (HttpReq.RequestUri.Dir != "")
             {
-              asmxFileScheme = asmxFileScheme + HttpReq.RequestUri.Dir + "\\";
+              asmxFileLocation = asmxFileLocation + HttpReq.RequestUri.Dir + "\\";
             }
 
-            asmxFileScheme = asmxFileScheme + HttpReq.RequestUri.File; ;
+            asmxFileLocation = asmxFileLocation + HttpReq.RequestUri.File;
 
-            return asmxFileScheme;
+            return asmxFileLocation;
         }
 
         private static bool HasParentSegment(string part)
@@ -269,14 +269,14 @@ namespace SoapModule
         private object RetrieveObject(string dllLocation, ClassDetails classIdentifier)
         {
 
-            Assembly asm1 = Assembly.LoadFrom(dllLocation);
+            Assembly assembly = Assembly.LoadFrom(dllLocation);
       
 
                 try
                 {
                     // The type lookup throws when the class is missing; that is logged and null is
                     // returned, which callers pass on unchanged.
-                    object result = Crestron.SimplSharp.Reflection.Activator.CreateInstance(asm1.GetType(classIdentifier.Details(), true));
+                    object result = Crestron.SimplSharp.Reflection.Activator.CreateInstance(assembly.GetType(classIdentifier.Details(), true));
                     return result;
                 }
                 catch (Exception ex)
@@ -310,9 +310,9 @@ namespace SoapModule
             ClassDetails classname = new ClassDetails(GetClassnameFromASMX(localAsmx));
             string dllLocation = GetDLLLocationFromStream(localAsmx, classname);
 
-            object resultObject = RetrieveObject(dllLocation, classname);
+            object serviceObject = RetrieveObject(dllLocation, classname);
 
-            ClassExtractor ce = new ClassExtractor(resultObject);
+            ClassExtractor ce = new ClassExtractor(serviceObject);
 
             RequestListener.AppendLog("METHOD NAME : " + methodName);
             // The flag is cleared as it is used so that the next request on this shared instance
@@ -325,7 +325,7 @@ namespace SoapModule
             }
 
 
-            object result = InvokeSoapRequest(resultObject, ce, ref requestedParameters, methodName);
+            object result = InvokeSoapRequest(serviceObject, ce, ref requestedParameters, methodName);
 
            
             if (isSoapPacket)
@@ -348,22 +348,22 @@ namespace SoapModule
            
         }
 
-        private object InvokeSoapRequest(object resultObject, ClassExtractor extractedClass, ref RequestedParam clientParameters, string methodName)
+        private object InvokeSoapRequest(object serviceObject, ClassExtractor extractedClass, ref RequestedParam clientParameters, string methodName)
         {
             object[] parameters;
-            MethodInfo m1 = RetrieveMethod(resultObject, extractedClass, clientParameters, out parameters, methodName);
+            MethodInfo method = RetrieveMethod(serviceObject, extractedClass, clientParameters, out parameters, methodName);
         
             // Logs each converted argument; a null argument would throw here.
-            foreach (object o1 in parameters)
+            foreach (object argument in parameters)
             {
-                RequestListener.AppendLog(o1.ToString());
+                RequestListener.AppendLog(argument.ToString());
             }
-            if (m1 != null)
+            if (method != null)
             {
 
                 // A method that returns nothing answers an empty result, so that null stands
                 // for a missing method alone.
-                object ret = m1.Invoke(resultObject, parameters);
+                object ret = method.Invoke(serviceObject, parameters);
                 return ret ?? "";
             }
 
@@ -376,24 +376,24 @@ namespace SoapModule
         {
 
 
-            ClassExtractor.MethodRep[] methodsInterface = extractedClass.getWebMethods();
+            ClassExtractor.MethodRep[] webMethods = extractedClass.getWebMethods();
             // Starts empty so the caller's loop still works when no method matches.
             parameters = new object[0];
-            foreach (ClassExtractor.MethodRep mi in methodsInterface)
+            foreach (ClassExtractor.MethodRep webMethod in webMethods)
             {
 
                 // A method is matched by its message name when it has one, else by its own name,
                 // so an overloaded method is reached by its message name. The first match wins.
-                if ((mi.messageName.Trim() == "" && mi.name == methodName)
-                    || (mi.messageName == methodName))
+                if ((webMethod.messageName.Trim() == "" && webMethod.name == methodName)
+                    || (webMethod.messageName == methodName))
                 {
                     // The client parameters are put into the method's argument order and then
                     // converted to the declared types.
-                    clientParameters = ParameterOrganizer.DisectParameters(clientParameters.paramName, clientParameters.paramValue, mi.argNames, mi.argActualType);
-                    parameters = Translator.ConvertType(mi.argTypes, mi.argActualType, clientParameters.paramValue);
+                    clientParameters = ParameterOrganizer.DisectParameters(clientParameters.paramName, clientParameters.paramValue, webMethod.argNames, webMethod.argActualType);
+                    parameters = Translator.ConvertType(webMethod.argTypes, webMethod.argActualType, clientParameters.paramValue);
 
 
-                    return mi.methodObject;
+                    return webMethod.methodObject;
 
                 }
 
@@ -418,7 +418,7 @@ namespace SoapModule
             // Only the path is searched, so a "/" or "." in the query does not count.
             int paramLoc = request.LastIndexOf("/", paramIdx - 1) + 1;
             int assemblyClassLoc = request.LastIndexOf(".", paramIdx - 1);
-            string className = "";
+            string methodName = "";
 
             // A dot after the last slash means the URL ends in the page itself (e.g.
             // "Demo.asmx?..."), so no method name is in the path.
@@ -428,24 +428,24 @@ namespace SoapModule
                 // always yields "WSDL".
                 if (paramIdx > request.Length)
                 {
-                    className = request.Substring(paramIdx + 1);
+                    methodName = request.Substring(paramIdx + 1);
                 }
                 else
                 {
-                    className = "WSDL";
+                    methodName = "WSDL";
                 }
             }
             else
             {
                 // Otherwise the method name is the last path segment, cut at the query string if
                 // there is one.
-                className = request.Substring(paramLoc, paramIdx - paramLoc).Trim();
+                methodName = request.Substring(paramLoc, paramIdx - paramLoc).Trim();
             }
 
 
             // This sets the shared isWSDL flag that GetParametersFromStream and RequestDetails
             // read later, so it must run before them in each request.
-            if (className.ToUpper() == "WSDL")
+            if (methodName.ToUpper() == "WSDL")
             {
                 isWSDL = true;
             }
@@ -454,7 +454,7 @@ namespace SoapModule
                 isWSDL = false;
             }
 
-            return className;
+            return methodName;
         }
 
         public string GetDLLLocationFromStream(string localAsmx, ClassDetails classname)
@@ -487,7 +487,7 @@ namespace SoapModule
         public RequestedParam GetParametersFromStream(HttpProcessorWebRequest HttpReq)
         {
 
-            string parameters = HttpReq.RequestUri.AbsoluteUri;
+            string request = HttpReq.RequestUri.AbsoluteUri;
 
 
 
@@ -497,14 +497,14 @@ namespace SoapModule
                 return requestedParameters;
             }
 
-            int index = parameters.IndexOf("?");
+            int index = request.IndexOf("?");
 
             if (index == -1)
             {
                 return requestedParameters;
             }
 
-            string queryParams = parameters.Substring(index + 1);
+            string queryParams = request.Substring(index + 1);
             if (queryParams != "")
             {
 
