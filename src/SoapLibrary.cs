@@ -276,8 +276,6 @@ namespace SoapModule
             int tagEnd = soapMessage.IndexOf(">", currentPos);
             bt = new BeginTag();
 
-            var temp = soapMessage.Substring(currentPos, Math.Max(0, soapMessage.Length - 1 - currentPos));
-
             // currentPos points just past '<'. A '/' right there marks an end tag, and it is
             // skipped so the name can be read for matching.
             if (soapMessage.IndexOf("/", currentPos) == currentPos)

@@ -243,8 +243,6 @@ namespace SoapModule
         public string DissectPost(string sentRequest)
         {
            
-            string result = "";
-
             // Without a declaration the body is the envelope as it is.
             int loc = sentRequest.IndexOf("<?xml");
             if (loc < 0)
@@ -256,9 +254,7 @@ namespace SoapModule
             // An empty string is returned when no ">" follows.
             if (loc > 0)
             {
-                result = sentRequest.Substring(loc + 1, sentRequest.Length - (loc + 1));
-
-                return result;
+                return sentRequest.Substring(loc + 1, sentRequest.Length - (loc + 1));
             }
 
 
@@ -276,8 +272,7 @@ namespace SoapModule
                 {
                     // The type lookup throws when the class is missing; that is logged and null is
                     // returned, which callers pass on unchanged.
-                    object result = Crestron.SimplSharp.Reflection.Activator.CreateInstance(assembly.GetType(classIdentifier.Details(), true));
-                    return result;
+                    return Crestron.SimplSharp.Reflection.Activator.CreateInstance(assembly.GetType(classIdentifier.Details(), true));
                 }
                 catch (Exception ex)
                 {
@@ -363,8 +358,7 @@ namespace SoapModule
 
                 // A method that returns nothing answers an empty result, so that null stands
                 // for a missing method alone.
-                object ret = method.Invoke(serviceObject, parameters);
-                return ret ?? "";
+                return method.Invoke(serviceObject, parameters) ?? "";
             }
 
             return null;
@@ -480,8 +474,7 @@ namespace SoapModule
             // letters, so the opening quote after the equals sign is skipped; the end is the next
             // double quote. The search runs on the upper-cased copy but the cut is taken from the
             // original line, so the class name keeps its case.
-            upper = first_line.Substring(upper.IndexOf("CLASS=") + 7, upper.IndexOf("\"", upper.IndexOf("CLASS=") + 7) - (upper.IndexOf("CLASS=") + 7));
-            return upper; 
+            return first_line.Substring(upper.IndexOf("CLASS=") + 7, upper.IndexOf("\"", upper.IndexOf("CLASS=") + 7) - (upper.IndexOf("CLASS=") + 7));
         }
 
         public RequestedParam GetParametersFromStream(HttpProcessorWebRequest HttpReq)

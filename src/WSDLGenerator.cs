@@ -283,8 +283,7 @@ namespace SoapModule {
             String[] transportTypes = { "Soap", "HttpGet", "HttpPost" };
             int index = 0;
             for (int loop = 0; loop < 3; loop++) {
-                foreach (WebMethodDetails webMethodInput in methods) {
-                    var wbM = webMethodInput;
+                foreach (WebMethodDetails wbM in methods) {
                     MessageOperation2 mo2 = default(MessageOperation2);
                     if (wbM.type == ElementType.input) mo2.messageName = wbM.methodName + transportTypes[loop] + "In";
                     else mo2.messageName = wbM.methodName + transportTypes[loop] + "Out";
