@@ -704,7 +704,7 @@ namespace SoapModule
             return returnValue;
         }
 
-        public string GetActualName2(string type)
+        public string GetCapitalizedActualName(string type)
         {
             string returnValue = type;
 

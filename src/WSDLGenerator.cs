@@ -172,7 +172,7 @@ namespace SoapModule {
 
         public void PrepareFormTypes(XmlTextWriter wsdlWriter) {
             FormTypesDeclarations(wsdlWriter, webMethodCol, null);
-            GenerateMessageDeclaration2(wsdlWriter, webMethodCol);
+            GenerateMessageDeclaration(wsdlWriter, webMethodCol);
             // The same three transport names drive port types, bindings and service ports, and
             // their names are built by appending them to the service name.
             String[] transportTypes = { "Soap", "HttpGet", "HttpPost" };
@@ -276,76 +276,76 @@ namespace SoapModule {
             }
         }
 
-        private void GenerateMessageDeclaration2(XmlTextWriter wsdlWriter, WebMethodDetails[] methods) {
+        private void GenerateMessageDeclaration(XmlTextWriter wsdlWriter, WebMethodDetails[] methods) {
             // Three messages per method entry, one for each transport, filled in the same order as
             // transportTypes below so index never exceeds methods.Length * 3.
-            var messageOperation = new MessageOperation2[methods.Length * 3];
+            var messageOperation = new MessageOperation[methods.Length * 3];
             String[] transportTypes = { "Soap", "HttpGet", "HttpPost" };
             int index = 0;
             for (int loop = 0; loop < 3; loop++) {
                 foreach (WebMethodDetails wbM in methods) {
-                    MessageOperation2 mo2 = default(MessageOperation2);
-                    if (wbM.type == ElementType.input) mo2.messageName = wbM.methodName + transportTypes[loop] + "In";
-                    else mo2.messageName = wbM.methodName + transportTypes[loop] + "Out";
+                    MessageOperation mo = default(MessageOperation);
+                    if (wbM.type == ElementType.input) mo.messageName = wbM.methodName + transportTypes[loop] + "In";
+                    else mo.messageName = wbM.methodName + transportTypes[loop] + "Out";
                     switch (transportTypes[loop]) {
                         case "Soap":
-                            mo2.partName = new String[1];
-                            mo2.partAttType = new String[1];
-                            mo2.partContent = new String[1];
-                            mo2.prefix = new String[1];
-                            mo2.partName[0] = "parameters";
-                            mo2.partAttType[0] = "element";
-                            if (wbM.type == ElementType.input) mo2.partContent[0] = wbM.methodName;
-                            else mo2.partContent[0] = wbM.methodName + "Response";
+                            mo.partName = new String[1];
+                            mo.partAttType = new String[1];
+                            mo.partContent = new String[1];
+                            mo.prefix = new String[1];
+                            mo.partName[0] = "parameters";
+                            mo.partAttType[0] = "element";
+                            if (wbM.type == ElementType.input) mo.partContent[0] = wbM.methodName;
+                            else mo.partContent[0] = wbM.methodName + "Response";
                             // The prefix for the SOAP part comes from the lookup for the message
                             // name, which the lookup is expected to map to the target namespace
                             // prefix.
-                            mo2.prefix[0] = wsdlLookup.GetNSType(wbM.methodName);
+                            mo.prefix[0] = wsdlLookup.GetNSType(wbM.methodName);
                             break;
                         case "HttpPost":
                         case "HttpGet":
                             String[] elementTypes = wbM.ctd.elementType;
                             String[] elementNames = wbM.ctd.elementName;
-                            mo2.partName = new String[elementTypes.Length];
-                            mo2.partAttType = new String[elementTypes.Length];
-                            mo2.partContent = new String[elementTypes.Length];
-                            mo2.prefix = new String[elementTypes.Length];
+                            mo.partName = new String[elementTypes.Length];
+                            mo.partAttType = new String[elementTypes.Length];
+                            mo.partContent = new String[elementTypes.Length];
+                            mo.prefix = new String[elementTypes.Length];
                             // With mismatched name and type counts the part arrays stay allocated
                             // but hold nulls, so the message is written with null part values.
                             if (elementTypes.Length != elementNames.Length) {
                                 break;
                             }
                             for (int loop1 = 0; loop1 < elementTypes.Length; loop1++) {
-                                mo2.prefix[loop1] = wsdlLookup.GetNSType(elementTypes[loop1]);
-                                mo2.partContent[loop1] = wsdlLookup.GetActualName(elementTypes[loop1]);
+                                mo.prefix[loop1] = wsdlLookup.GetNSType(elementTypes[loop1]);
+                                mo.partContent[loop1] = wsdlLookup.GetActualName(elementTypes[loop1]);
                                 if (wbM.type == ElementType.input) {
-                                    mo2.partName[loop1] = elementNames[loop1];
-                                    mo2.partAttType[loop1] = "type";
+                                    mo.partName[loop1] = elementNames[loop1];
+                                    mo.partAttType[loop1] = "type";
                                 }
                                 else {
                                     // Output parts of the HTTP bindings are all named "Body" so
                                     // they match the mime:mimeXml part="Body" written in the
                                     // bindings.
-                                    mo2.partName[loop1] = "Body";
-                                    mo2.partAttType[loop1] = "element";
+                                    mo.partName[loop1] = "Body";
+                                    mo.partAttType[loop1] = "element";
                                 }
                             }
                             break;
                     }
-                    messageOperation[index++] = mo2;
+                    messageOperation[index++] = mo;
                 }
             }
             FormMessageDeclaration(wsdlWriter, messageOperation);
         }
 
-        private void FormMessageDeclaration(XmlTextWriter wsdlWriter, IEnumerable<MessageOperation2> mo) {
-            foreach (MessageOperation2 mo2 in mo) {
+        private void FormMessageDeclaration(XmlTextWriter wsdlWriter, IEnumerable<MessageOperation> messages) {
+            foreach (MessageOperation mo in messages) {
                 wsdlWriter.WriteStartElement("message");
-                wsdlWriter.WriteAttributeString("name", mo2.messageName);
-                for (int loop = 0; loop < mo2.partName.Length; loop++) {
+                wsdlWriter.WriteAttributeString("name", mo.messageName);
+                for (int loop = 0; loop < mo.partName.Length; loop++) {
                     wsdlWriter.WriteStartElement("part");
-                    wsdlWriter.WriteAttributeString("name", mo2.partName[loop]);
-                    wsdlWriter.WriteAttributeString(mo2.partAttType[loop], mo2.prefix[loop] + ":" + mo2.partContent[loop]);
+                    wsdlWriter.WriteAttributeString("name", mo.partName[loop]);
+                    wsdlWriter.WriteAttributeString(mo.partAttType[loop], mo.prefix[loop] + ":" + mo.partContent[loop]);
                     wsdlWriter.WriteEndElement();
                 }
                 wsdlWriter.WriteEndElement();
@@ -370,7 +370,7 @@ namespace SoapModule {
                     if (methodAlias) {
                         wsdlWriter.WriteAttributeString("name", methods[loop].methodName);
                     }
-                    // Message names here must match those built in GenerateMessageDeclaration2:
+                    // Message names here must match those built in GenerateMessageDeclaration:
                     // method name, transport name, then "In" or "Out".
                     wsdlWriter.WriteAttributeString("message", tns + ":" + methods[loop].methodName + aType + "In");
                     wsdlWriter.WriteEndElement();
@@ -537,9 +537,9 @@ namespace SoapModule {
 
         #endregion
 
-        #region Nested type: MessageOperation2
+        #region Nested type: MessageOperation
 
-        private struct MessageOperation2 {
+        private struct MessageOperation {
             public String messageName;
             public String[] partName;
             public String[] partContent;
