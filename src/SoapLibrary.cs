@@ -238,13 +238,13 @@ namespace SoapModule
                     // The colon is searched for only in the name part, before '='. So
                     // xmlns:env="x" gives namespaceName "xmlns" and accessorName "env", while
                     // a="b:c" has no prefix.
-                    var firstIndexNameSemiColOp = attrString.IndexOf(":", 0, firstIndexEqualOp);
+                    var firstIndexNameColonOp = attrString.IndexOf(":", 0, firstIndexEqualOp);
                     SoapAttribute soapAttr = new SoapAttribute { elementValue = ExtractStringQuotes(attrString.Substring(firstIndexEqualOp + 1, attrString.Length - (firstIndexEqualOp + 1))) };
 
-                    if (firstIndexNameSemiColOp > 0)
+                    if (firstIndexNameColonOp > 0)
                     {
-                        soapAttr.accessorName = attrString.Substring(firstIndexNameSemiColOp + 1, firstIndexEqualOp - firstIndexNameSemiColOp - 1);
-                        soapAttr.namespaceName = attrString.Substring(0, firstIndexNameSemiColOp);
+                        soapAttr.accessorName = attrString.Substring(firstIndexNameColonOp + 1, firstIndexEqualOp - firstIndexNameColonOp - 1);
+                        soapAttr.namespaceName = attrString.Substring(0, firstIndexNameColonOp);
                     }
                     else
                     {

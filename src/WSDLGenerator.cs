@@ -23,12 +23,12 @@ namespace SoapModule {
         #endregion
 
         public WSDLGenerator(Object anObject, HttpProcessorWebRequest HttpReq) {
-            var ie = new ClassExtractor(anObject);
-            methodRepCol = ie.getWebMethods();
+            var extractor = new ClassExtractor(anObject);
+            methodRepCol = extractor.getWebMethods();
             wsdlLookup = new WSDLNSLookup("xsd", "tns");
             tempComplexCol = new Hashtable();
-            availComplexType = ie.ComplexTypesCol;
-            webServiceName = ie.WebServiceName;
+            availComplexType = extractor.ComplexTypesCol;
+            webServiceName = extractor.WebServiceName;
             // The target namespace is built from the request host, so the WSDL differs depending
             // on the host name the client used.
             webServiceNamespace = String.Format("http://{0}/wsdl/{1}.wsdl", HttpReq.RequestUri.Host, webServiceName);
@@ -46,7 +46,7 @@ namespace SoapModule {
         /// types they use, and returns the full WSDL as a string.
         /// </summary>
         public String PrepareData() {
-            var count = new ArrayList();
+            var webMethodList = new ArrayList();
             for (int loopy = 0; loopy < methodRepCol.Length; loopy++) {
                 WebMethodDetails webMethodDetailsInput = default(WebMethodDetails);
                 // A non-blank message name replaces the method name in element, message and action
@@ -72,11 +72,11 @@ namespace SoapModule {
                 GenerateComplexTypes(methodRepCol[loopy].returnType);
                 // Input and response entries are added as adjacent pairs; later steps tell them
                 // apart by their ElementType, not by position.
-                count.Add(webMethodDetailsInput);
-                count.Add(webMethodDetailsOutput);
+                webMethodList.Add(webMethodDetailsInput);
+                webMethodList.Add(webMethodDetailsOutput);
             }
-            webMethodCol = new WebMethodDetails[count.Count];
-            count.CopyTo(webMethodCol, 0);
+            webMethodCol = new WebMethodDetails[webMethodList.Count];
+            webMethodList.CopyTo(webMethodCol, 0);
             return GenerateWSDLContents();
         }
 
@@ -84,8 +84,8 @@ namespace SoapModule {
             GenerateComplexTypes(new[] { name });
         }
 
-        private void GenerateComplexTypes(String[] name) {
-            foreach (String acName in name) {
+        private void GenerateComplexTypes(String[] names) {
+            foreach (String acName in names) {
                 ComplexTypesDetails ctd = default(ComplexTypesDetails);
                 ctd.ctName = acName;
                 // Every argument and return type name must be present in the extractor's complex
@@ -204,9 +204,9 @@ namespace SoapModule {
                 }
                 // Standalone complex types follow the per-method wrapper elements; Hashtable order
                 // is not defined, so their order can differ between runs.
-                var acDict = tempComplexCol.GetEnumerator();
-                while (acDict.MoveNext()) {
-                    FormComplexTypesDeclarations(wsdlWriter, (ComplexTypesDetails)acDict.Value, true);
+                var complexTypes = tempComplexCol.GetEnumerator();
+                while (complexTypes.MoveNext()) {
+                    FormComplexTypesDeclarations(wsdlWriter, (ComplexTypesDetails)complexTypes.Value, true);
                 }
             }
             catch (Exception e) {
