@@ -92,10 +92,9 @@ namespace SoapModule {
                 // type table; a missing entry yields null and the IsArray check throws.
                 var clsType = (CType)availComplexType[acName];
                 if (clsType.IsArray) {
-                    // For an array type, keeps the name up to the first '[', e.g. "Point[]"
-                    // (length 7, '[' at 5) gives "Point"; a name without '[' would make IndexOf
-                    // return -1 and Substring throw.
-                    ctd.actualCtName = clsType.Name.Substring(0, clsType.Name.Length - (clsType.Name.Length - clsType.Name.IndexOf("[")));
+                    // For an array type, keeps the name up to the first '[', e.g. "Point[]" gives
+                    // "Point"; a name without '[' would make IndexOf return -1 and Substring throw.
+                    ctd.actualCtName = clsType.Name.Substring(0, clsType.Name.IndexOf("["));
                     ctd.contentType = ClassExtractor.ClassType.array;
                 }
                 else {
@@ -277,12 +276,12 @@ namespace SoapModule {
         }
 
         private void GenerateMessageDeclaration(XmlTextWriter wsdlWriter, WebMethodDetails[] methods) {
-            // Three messages per method entry, one for each transport, filled in the same order as
-            // transportTypes below so index never exceeds methods.Length * 3.
-            var messageOperation = new MessageOperation[methods.Length * 3];
+            // One message per method entry for each transport, filled in the order of
+            // transportTypes, so index never exceeds the array's length.
             String[] transportTypes = { "Soap", "HttpGet", "HttpPost" };
+            var messageOperation = new MessageOperation[methods.Length * transportTypes.Length];
             int index = 0;
-            for (int loop = 0; loop < 3; loop++) {
+            for (int loop = 0; loop < transportTypes.Length; loop++) {
                 foreach (WebMethodDetails wbM in methods) {
                     MessageOperation mo = default(MessageOperation);
                     if (wbM.type == ElementType.input) mo.messageName = wbM.methodName + transportTypes[loop] + "In";
