@@ -10,7 +10,7 @@ namespace SoapModule
         /// Puts the client's values into the method's argument order, matched by name. An argument
         /// the client did not send stays null.
         /// </summary>
-        public static SoapDetails.RequestedParam DisectParameters(string[] names, object[] values, string[] argNames, CType[] argActualType)
+        public static SoapDetails.RequestedParam DissectParameters(string[] names, object[] values, string[] argNames, CType[] argActualType)
         {
             SoapDetails.RequestedParam organized = new SoapDetails.RequestedParam();
             organized.paramName = argNames;

@@ -36,7 +36,7 @@ namespace SoapModule
 
                 // The method name is read first, as it sets isWSDL for this request, which the
                 // parameter reading checks.
-                string methodName = dataDetails.GetMethodClassFromStream(HttpReq);
+                string methodName = dataDetails.GetMethodNameFromStream(HttpReq);
                 SoapDetails.RequestedParam requestedParameters = dataDetails.GetParametersFromStream(HttpReq);
 
                 dataDetails.RequestDetails(ref requestedParameters, location, HttpReq, methodName);
@@ -383,7 +383,7 @@ namespace SoapModule
                 {
                     // The client parameters are put into the method's argument order and then
                     // converted to the declared types.
-                    clientParameters = ParameterOrganizer.DisectParameters(clientParameters.paramName, clientParameters.paramValue, webMethod.argNames, webMethod.argActualType);
+                    clientParameters = ParameterOrganizer.DissectParameters(clientParameters.paramName, clientParameters.paramValue, webMethod.argNames, webMethod.argActualType);
                     parameters = Translator.ConvertType(webMethod.argTypes, webMethod.argActualType, clientParameters.paramValue);
 
 
@@ -398,7 +398,7 @@ namespace SoapModule
         }
 
 
-        public string GetMethodClassFromStream(HttpProcessorWebRequest HttpReq)
+        public string GetMethodNameFromStream(HttpProcessorWebRequest HttpReq)
         {
               string request = HttpReq.RequestUri.AbsoluteUri;
 
